@@ -105,6 +105,8 @@ public sealed class LicenseClient : IDisposable
                 }
                 if (!char.IsSurrogate((char)cp)) { sb.Append((char)cp); i += 5; continue; }
             }
+            // Any other escape (\\, \") is copied whole, so its second char never starts a \u.
+            if (json[i] == '\\' && i + 1 < json.Length) sb.Append(json[i++]);
             sb.Append(json[i]);
         }
         return sb.ToString();
