@@ -287,12 +287,7 @@ public sealed class LicenseClient : IDisposable
         // The same device id goes in both fields.
         var resp = await PostAsync("/api/activate", new { code = c, deviceId = dev, currentDeviceId = dev }, ct)
             .ConfigureAwait(false);
-        if (resp == null)
-        {
-            var bad = LicenseResult.Fail("bad-response");
-            bad.Raw = null;
-            return bad;
-        }
+        if (resp == null) return LicenseResult.Fail("bad-response");
         var r = resp.Value;
         // Either "success" or "ok" set to JSON true counts as success.
         if (!Bool(r, "success") && !Bool(r, "ok"))
@@ -355,13 +350,12 @@ public sealed class LicenseClient : IDisposable
         // The default wait is 30 minutes. At least one claim request is always made, even with a
         // zero timeout.
         var deadline = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + (long)(timeout ?? TimeSpan.FromMinutes(30)).TotalMilliseconds;
-        JsonElement? r = null;
         while (true)
         {
             // Network and bad-response errors from PostAsync are not caught here; they propagate
             // to the caller.
-            r = await PostAsync("/api/claim", new { orderId }, ct).ConfigureAwait(false);
-            if (r == null) { var bad = LicenseResult.Fail("bad-response"); bad.Raw = null; return bad; }
+            var r = await PostAsync("/api/claim", new { orderId }, ct).ConfigureAwait(false);
+            if (r == null) return LicenseResult.Fail("bad-response");
             var d = r.Value;
             if (Bool(d, "ok") && d.TryGetProperty("license", out var lic) && lic.ValueKind == JsonValueKind.Object)
             {
