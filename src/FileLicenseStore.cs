@@ -23,10 +23,10 @@ public sealed class FileLicenseStore : ILicenseStore
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(Path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             // The directory is created first because the default ~/.ixnovan folder may not exist
             // yet.
+            var dir = System.IO.Path.GetDirectoryName(Path);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(Path, JsonSerializer.Serialize(license, Json));
         }
         catch { /* 写失败别崩 */ }
